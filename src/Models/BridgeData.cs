@@ -45,12 +45,6 @@ public sealed record BridgeStatusData
     [JsonIgnore] public bool Dnd => DndRaw != 0;
 }
 
-[JsonConverter(typeof(SnakeCaseEnumConverter<UserRole>))]
-public enum UserRole { Admin, Supervisor, Agent }
-
-[JsonConverter(typeof(SnakeCaseEnumConverter<UserStatus>))]
-public enum UserStatus { Online, Offline, Busy, Away, Dnd }
-
 /// <summary>
 /// User profile.
 /// </summary>

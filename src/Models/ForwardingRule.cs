@@ -13,7 +13,7 @@ public sealed partial class ForwardingRule : ObservableObject
     /// Type uses a strict enum converter while the list reader above drops any rule that fails to
     /// read.
     /// </summary>
-    [ObservableProperty, JsonConverter(typeof(StrictEnumConverter<ForwardingType>))]
+    [ObservableProperty][property: JsonConverter(typeof(StrictEnumConverter<ForwardingType>))]
     private ForwardingType _type;
 
     [ObservableProperty] private string _destination = "";
@@ -22,7 +22,7 @@ public sealed partial class ForwardingRule : ObservableObject
     /// <summary>
     /// Enabled goes through a flexible bool converter; type and flag are read differently.
     /// </summary>
-    [ObservableProperty, JsonConverter(typeof(FlexibleBoolConverter))]
+    [ObservableProperty][property: JsonConverter(typeof(FlexibleBoolConverter))]
     private bool _enabled;
 
     [ObservableProperty] private int? _timeout;

@@ -26,7 +26,7 @@ public enum AppSection
     Settings,
 }
 
-/// <summary>Destinos concretos de navegación dentro de una categoría.</summary>
+/// <summary>Destinos concretos de navegación dentro de una categoría; Settings is selected by the Ctrl+, shortcut.</summary>
 public enum SidebarItem
 {
     Panel,           // Extensiones (Switchboard)

@@ -296,7 +296,7 @@ internal static class ConversationsDemoData
         _convs = new List<Conversation>();
 
         // ---- 1. WhatsApp, a customer asking for a person ----
-        _convs.Add(Conv(501, ConversationChannel.Whatsapp, ConversationStatus.Waiting,
+        _convs.Add(Conv(501, ConversationChannel.WhatsApp, ConversationStatus.Waiting,
             "Marta López", "+44 7700 900101", 3, 2));
         Add(501, MessageDirection.Inbound, "customer", "Marta López",
             "Hola, tengo un problema con la factura de octubre",
@@ -310,7 +310,7 @@ internal static class ConversationsDemoData
         AddSystem(501, "El cliente ha pedido hablar con una persona.");
 
         // ---- 2. WhatsApp, attachments of every kind ----
-        _convs.Add(Conv(502, ConversationChannel.Whatsapp, ConversationStatus.Active,
+        _convs.Add(Conv(502, ConversationChannel.WhatsApp, ConversationStatus.Active,
             "Carlos Ruiz", "+44 7700 900102", 25, 0, Me));
         Add(502, MessageDirection.Inbound, "customer", "Carlos Ruiz",
             "¿Podéis pasar mañana a revisar el router? Se corta cada tarde",
@@ -349,7 +349,7 @@ internal static class ConversationsDemoData
             "image", "image/jpeg", "old-router.jpg", Array.Empty<byte>(), status: "expired");
 
         // ---- 3. WhatsApp, English customer with translation ----
-        _convs.Add(Conv(503, ConversationChannel.Whatsapp, ConversationStatus.Ai,
+        _convs.Add(Conv(503, ConversationChannel.WhatsApp, ConversationStatus.Ai,
             "John Smith", "+44 7700 900123", 60, 1,
             lang: "en"));
         Add(503, MessageDirection.Inbound, "customer", "John Smith",
@@ -365,13 +365,13 @@ internal static class ConversationsDemoData
             "Calle Mayor 14, 2º piso", at: Ago(60));
 
         // ---- 4. WhatsApp whose messaging window has expired ----
-        _convs.Add(Conv(504, ConversationChannel.Whatsapp, ConversationStatus.Active,
+        _convs.Add(Conv(504, ConversationChannel.WhatsApp, ConversationStatus.Active,
             "Lucía Fernández", "+44 7700 900104", 1800, 0, Me));
         Add(504, MessageDirection.Inbound, "customer", "Lucía Fernández",
             "Gracias, ya funciona todo", delivery: null, at: Ago(1800));
 
         // ---- 5. WhatsApp answered by the AI, closed ----
-        _convs.Add(Conv(505, ConversationChannel.Whatsapp, ConversationStatus.Closed,
+        _convs.Add(Conv(505, ConversationChannel.WhatsApp, ConversationStatus.Closed,
             "Ana Torres", "+44 7700 900105", 1200, 0,
             closedAt: Ago(1200)));
         Add(505, MessageDirection.Inbound, "customer", "Ana Torres",
@@ -405,7 +405,7 @@ internal static class ConversationsDemoData
             at: Ago(91));
 
         // ---- 7. Phone calls, both answered by the AI ----
-        _convs.Add(Conv(701, ConversationChannel.PhoneCall, ConversationStatus.Ai,
+        _convs.Add(Conv(701, ConversationChannel.Voice, ConversationStatus.Ai,
             null, "+44 7700 900201", 15, 0, closedAt: Ago(15)));
         Add(701, MessageDirection.Outbound, "ai", "Asistente IA",
             "Norvanet, buenos días. Soy el asistente virtual, ¿en qué puedo ayudarte?",
@@ -424,7 +424,7 @@ internal static class ConversationsDemoData
             at: Ago(16));
         AddSystem(701, "Llamada telefónica finalizada.");
 
-        _convs.Add(Conv(702, ConversationChannel.PhoneCall, ConversationStatus.Ai,
+        _convs.Add(Conv(702, ConversationChannel.Voice, ConversationStatus.Ai,
             null, "+44 7700 900202", 1, 0));
         Add(702, MessageDirection.Outbound, "ai", "Asistente IA",
             "Norvanet, buenas tardes. ¿En qué puedo ayudarte?",

@@ -442,7 +442,7 @@ public static class OperatorDemoData
                     CalleeNumber = outbound ? number : other,
                     CalleeName = outbound ? null : otherName,
                     Direction = outbound ? CallDirection.Inbound : CallDirection.Outbound,
-                    Status = missed ? CallStatus.NoAnswer : CallStatus.Answered,
+                    Status = missed ? CallStatus.Missed : CallStatus.Answered,
                     StartTime = started,
                     EndTime = dur is int d ? started.AddSeconds(d) : null,
                     Duration = dur,

@@ -1,6 +1,6 @@
 namespace MideVio.Core.SIP;
 
-/// <summary>Estado del registro SIP — equivalente "ligero" del que reporta Linphone.</summary>
+/// <summary>SIP registration lifecycle. Estado del registro SIP — equivalente "ligero" del que reporta Linphone.</summary>
 public enum SIPRegistrationKind { Unregistered, Registering, Registered, Failed }
 
 /// <summary>

@@ -348,7 +348,7 @@ public sealed class CallBarView : Border
         var elapsed = "";
         // The clock shows only when connected or on hold and a start time exists. Connecting and
         // ended calls show status alone.
-        if (call.State is ActiveCallState.Connected or ActiveCallState.OnHold
+        if (call.State is ActiveCallState.Active or ActiveCallState.OnHold
             && call.StartTime is { } start)
         {
             // Clamped at zero so a start time slightly in the future never shows a negative clock.

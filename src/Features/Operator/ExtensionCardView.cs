@@ -530,7 +530,7 @@ namespace MideVio.Features.Operator
             var label = OpUI.T(presence.Label(), "Caption1", AppTheme.TextSecondaryBrush);
             // The call button appears only for idle extensions; other states show just the dot and
             // label.
-            var right = presence == PresenceState.Idle ? CallButton() : null;
+            var right = presence == PresenceState.Available ? CallButton() : null;
 
             var row = OpUI.Row(6, new UIElement[] { dot, label }, new UIElement[] { right });
             row.MinHeight = 22;

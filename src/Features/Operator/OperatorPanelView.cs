@@ -15,6 +15,10 @@ using MideVio.Theme;
 
 namespace MideVio.Features.Operator
 {
+    /// <summary>
+    /// Callbacks an extension card raises; the dashboard implements them so cards hold no operator
+    /// logic.
+    /// </summary>
     public interface IExtensionCardHost
     {
         void Select(OperatorExtensionDTO ext);
@@ -22,6 +26,9 @@ namespace MideVio.Features.Operator
         void ToggleHold(OperatorExtensionDTO ext);
         void Park(OperatorExtensionDTO ext);
         void TransferTo(OperatorExtensionDTO ext, string targetNumber);
+        /// <summary>
+        /// Candidates offered when transferring from this extension's call.
+        /// </summary>
         IReadOnlyList<OperatorExtensionDTO> TransferTargets(OperatorExtensionDTO ext);
         void Call(OperatorExtensionDTO ext);
         void ToggleDND(OperatorExtensionDTO ext);

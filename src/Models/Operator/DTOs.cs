@@ -135,7 +135,7 @@ public sealed record OperatorExtensionDTO
 
     /// <summary>La llamada actual: primero la que está en curso, luego la retenida.</summary>
     [JsonIgnore] public LiveCall? CurrentCall =>
-        Calls.OrderBy(c => c.State == LiveCallState.Talking ? 0 : c.State == LiveCallState.Holding ? 1 : 2).FirstOrDefault();
+        Calls.OrderBy(c => c.State == LiveCallState.Talking ? 0 : c.State == LiveCallState.Held ? 1 : 2).FirstOrDefault();
 
     /// <summary>Presencia efectiva aplicando Dnd. DND solo reemplaza estados que no
     /// están ocupados.</summary>

@@ -2,6 +2,9 @@ using MideVio.Core.Network;
 
 namespace MideVio.Models.Operator;
 
+/// <summary>
+/// Grouping for the supervisor panel.
+/// </summary>
 public enum GroupMode { Department, Type, Status, Custom, None }
 
 /// <summary>

@@ -2,13 +2,6 @@ using System.Collections.Generic;
 
 namespace MideVio.Models.Operator;
 
-/// <summary>
-/// Grouping for the supervisor panel.
-/// </summary>
-public enum GroupMode { Department, Type, Status, Custom, None }
-
-public enum SortMode { Status, Name, Number, Recent }
-
 public static class PanelPreferenceExtensions
 {
     /// <summary>

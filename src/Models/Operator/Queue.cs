@@ -12,7 +12,7 @@ namespace MideVio.Models.Operator
         public string Name { get; init; } = "";
 
         // PresenceState viene del modelo del buzon unificado (Models/PresenceState.cs).
-        public PresenceState Presence { get; init; } = PresenceState.Unknown;
+        public PresenceState Presence { get; init; } = PresenceState.Offline;
 
         [JsonConverter(typeof(FlexibleBoolConverter))]
         public bool Paused { get; init; }
