@@ -5,7 +5,7 @@ namespace MideVio.Tests;
 
 /// <summary>
 /// Loads the test-only PresentationCore stand-in (tests/PresentationCoreTypes) when reflection
-/// asks for WPF's, which does not load on Linux.
+/// asks for WPF's (types, PNG encoding), which does not load on Linux.
 /// </summary>
 internal static class WpfTypes
 {
