@@ -57,6 +57,11 @@ public enum ConversationStatus
     [ApiValue(new[] { "waiting", "pending", "queued" })]
     Waiting,
     /// <summary>
+    /// Handed over by the AI to a person; counts as unread only with unread messages.
+    /// </summary>
+    [ApiValue(new[] { "pending_human" })]
+    PendingHuman,
+    /// <summary>
     /// Unknown conversation statuses fall back to Active.
     /// </summary>
     [ApiValue(new[] { "active", "open", "assigned" })]

@@ -75,3 +75,21 @@ public sealed record TokenRefreshResponse
     /// </summary>
     public string? Reason { get; init; }
 }
+
+/// <summary>Reply to a code poll or a config sync: status, server, SIP account, user and tokens.</summary>
+public sealed record ProvisionResponse
+{
+    public bool Success { get; init; }
+    /// <summary>"waiting" or "activated" while a code is polled.</summary>
+    public string? Status { get; init; }
+    public int? RemainingSeconds { get; init; }
+    public ProvisionServerConfig? Server { get; init; }
+    public ProvisionSIPConfig? Sip { get; init; }
+    public MideVio.Models.User? User { get; init; }
+    public string? AuthToken { get; init; }
+    public string? RefreshToken { get; init; }
+    /// <summary>Only an explicit false means the device was unlinked.</summary>
+    public bool? Provisioned { get; init; }
+    public string? AppModule { get; init; }
+    public bool? OperatorEnabled { get; init; }
+}

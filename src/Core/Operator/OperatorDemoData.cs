@@ -32,6 +32,7 @@ public static class OperatorDemoData
                 case EndpointKind.OperatorPanel:
                     TheWorld.Tick();
                     return Encode(TheWorld.Snapshot());
+                case EndpointKind.CallHistory:
                 case EndpointKind.OperatorExtensionCalls:
                     return Encode(TheWorld.History(endpoint.Arg ?? ""));
 

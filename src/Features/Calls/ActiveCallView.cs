@@ -305,7 +305,7 @@ namespace MideVio.Features.Calls
             // Record which call the picker belongs to, so OnSipChanged can tell when that call has
             // gone.
             _transferCallId = _sipManager.ActiveCall?.Id;
-            Sheet.Show(sheet, 348);
+            Sheet.Show(sheet, 348, 0);
             _transferSheet = null;
         }
     }

@@ -10,6 +10,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using MideVio.Components;
+using Clock = MideVio.Components.Clock;
 using MideVio.Core.Extensions;
 using MideVio.Core.SIP;
 using MideVio.Features.Operator;

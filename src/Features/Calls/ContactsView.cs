@@ -42,7 +42,7 @@ public sealed class PersonSearch : StackPanel
     {
         _verb = verb; _onPick = onPick; _max = maxResults;
         _box.Style = (Style)Application.Current.FindResource("RoundedTextBox");
-        _box.SetPlaceholder(placeholder);
+        Mac.SetPlaceholder(_box, placeholder);
         AutomationProperties.SetName(_box, placeholder);
         _box.TextChanged += (_, _) => Render();
         _box.PreviewKeyDown += OnKey;
@@ -158,13 +158,13 @@ public sealed class PersonSearch : StackPanel
         {
             foreach (var c in ContactMatcher.Shared.Directory()
                          .Where(c => Matches(c.Name, q) || (digits.Length >= 3
-                             && new string(c.Number.Where(char.IsDigit).ToArray()).Contains(digits)))
+                             && new string(c.Phone.Where(char.IsDigit).ToArray()).Contains(digits)))
                          .OrderBy(c => c.Name, StringComparer.CurrentCulture))
             {
                 // Deduplication compares Number strings exactly. A directory entry that spells the
                 // same number with other formatting still shows up.
-                if (!rows.Any(r => r.Number == c.Number))
-                    rows.Add((c.Name, $"{c.Kind} · {c.Number}", c.Number, AppTheme.TextTertiaryBrush, false));
+                if (!rows.Any(r => r.Number == c.Phone))
+                    rows.Add((c.Name, $"{c.Source} · {c.Phone}", c.Phone, AppTheme.TextTertiaryBrush, false));
             }
         }
 
@@ -187,7 +187,8 @@ public sealed class PersonSearch : StackPanel
             Content = OpUI.Box(OpUI.T(_verb, "Caption1",
                 dim ? AppTheme.TextSecondaryBrush : Brushes.White, FontWeights.SemiBold),
                 dim ? AppTheme.SurfaceSecondaryBrush : AppTheme.PrimaryBrush,
-                minWidth: 100, pad: new Thickness(12, 5, 12, 5)),
+                cornerRadius: 100, padding: new Thickness(12, 5, 12, 5)),
+            MinWidth = 100,
             ToolTip = dim ? $"{name} está desconectado: puede que no conteste" : $"{_verb} a {name}",
         };
         AutomationProperties.SetName(action, $"{_verb} a {name}");

@@ -6,7 +6,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using MideVio.App;
 using MideVio.Components;
-using MideVio.Core.Contacts;
 using MideVio.Core.Extensions;
 using MideVio.Core.SIP;
 using MideVio.Models;

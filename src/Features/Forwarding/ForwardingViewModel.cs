@@ -2,7 +2,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MideVio.Core.Network;
 using MideVio.Core.Storage;
-using MideVio.Features.Call;
 using MideVio.Models;
 
 namespace MideVio.Features.Forwarding;

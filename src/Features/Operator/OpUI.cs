@@ -128,8 +128,8 @@ internal static class OpUI
     }
 
     // A background card: optional rounded background and padding.
-    public static Border Box(UIElement child, Brush? bg, double radius, Thickness padding) =>
-        new() { Child = child, Background = bg, CornerRadius = new CornerRadius(radius), Padding = padding };
+    public static Border Box(UIElement child, Brush? bg, double cornerRadius, Thickness padding) =>
+        new() { Child = child, Background = bg, CornerRadius = new CornerRadius(cornerRadius), Padding = padding };
 
     // A status dot.
     public static System.Windows.Shapes.Ellipse Dot(double size, Brush fill) =>

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using MideVio.Components;
+using Clock = MideVio.Components.Clock;
 using MideVio.Core.Operator;
 using MideVio.Models.Operator;
 using MideVio.Theme;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using MideVio.Components;
 using MideVio.Models;
-using MideVio.Stores;
 using MideVio.Theme;
 
 namespace MideVio.Features.Settings;
