@@ -138,6 +138,7 @@ public sealed partial class OperatorService : ObservableObject
     {
         _pollCts?.Cancel();
         _pollCts = null;
+        OperatorBLFManager.Shared.StopAll();
     }
 
     public async Task Refresh()

@@ -127,6 +127,10 @@ internal static class OpUI
         return dock;
     }
 
+    // The same row with a single trailing element (or none).
+    public static DockPanel Row(double spacing, UIElement?[] left, UIElement? right) =>
+        Row(spacing, left, new[] { right });
+
     // A background card: optional rounded background and padding.
     public static Border Box(UIElement child, Brush? bg, double cornerRadius, Thickness padding) =>
         new() { Child = child, Background = bg, CornerRadius = new CornerRadius(cornerRadius), Padding = padding };
@@ -156,6 +160,19 @@ internal static class OpUI
         string? name = FirstText(content) ?? fallback;
         if (!string.IsNullOrWhiteSpace(name)) AutomationProperties.SetName(b, name);
     }
+
+    // The same, naming an element from its own content.
+    public static void AutoName(FrameworkElement b) => AutoName(b, (b as ContentControl)?.Content);
+
+    // A hover hint on any element.
+    public static FrameworkElement Tip(FrameworkElement e, string tip)
+    {
+        e.ToolTip = tip;
+        return e;
+    }
+
+    // An explicit accessibility name, e.g. for a form section read as a group.
+    public static void AssignA11y(FrameworkElement e, string name) => AutomationProperties.SetName(e, name);
 
     /// <summary>
     /// Blank TextBlocks fall through to null so that a Panel search moves on to the next child.

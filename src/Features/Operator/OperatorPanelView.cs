@@ -543,7 +543,12 @@ namespace MideVio.Features.Operator
             });
         }
 
-        public void TransferDrop(OperatorExtensionDTO ext, DraggableCall drag) => _service.Transfer(drag.CallId, ext.Number, TransferType.Blind);
+        // A parked call's card carries its park id: dropped on an extension it is retrieved there.
+        public void TransferDrop(OperatorExtensionDTO ext, DraggableCall drag)
+        {
+            if (_service.Parked.FirstOrDefault(p => p.Id == drag.CallId) is { } parked) _service.Retrieve(parked, ext.Number);
+            else _service.Transfer(drag.CallId, ext.Number, TransferType.Blind);
+        }
 
         public void Supervise(OperatorExtensionDTO ext, SupervisorMode mode) => _service.Monitor(ext.Number, mode);
 

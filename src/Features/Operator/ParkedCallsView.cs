@@ -66,15 +66,17 @@ public partial class ParkedCallsView : System.Windows.Controls.UserControl
         Drop += (_, e) =>
         {
             ResetDropOverlay();
-            // The drop is handled only when the data decodes to a call. The Park task is not
-            // awaited, and the board refreshes through SnapshotUpdated.
-            if (DraggableCall.From(e.Data) is { } dragged) _ = _service.Park(dragged.CallId);   // disconnects the live call, like PARK
+            // The drop is handled only when the data decodes to a live call; a parked call dropped
+            // back on the board stays where it is. The Park task is not awaited, and the board
+            // refreshes through SnapshotUpdated.
+            if (DraggableCall.From(e.Data) is { } dragged && _service.Parked.All(p => p.Id != dragged.CallId))
+                _ = _service.Park(dragged.CallId);   // disconnects the live call, like PARK
         };
         // Handlers are attached before Render and Start, so a snapshot raised by Start is not
         // missed. Unloaded detaches them, which keeps the shared service from holding this view
         // alive.
         Loaded += (_, _) => { _service.SnapshotUpdated += Render; Clock.Tick += Tick; Render(); _service.Start(); };
-        Unloaded += (_, _) => { _service.SnapshotUpdated -= Render; Clock.Tick -= Tick; };
+        Unloaded += (_, _) => { _service.Stop(); _service.SnapshotUpdated -= Render; Clock.Tick -= Tick; };
     }
 
     // The whole parking board is a drop target: a call dropped anywhere on it is parked.

@@ -66,7 +66,7 @@ public partial class QueuesView
             // restart polling depends on OperatorService.
             _service.Start(1.5);
         };
-        Unloaded += (_, _) => _service.SnapshotUpdated -= Render;
+        Unloaded += (_, _) => { _service.Stop(); _service.SnapshotUpdated -= Render; };
     }
 
     // MARK: - Rendering
