@@ -103,6 +103,8 @@ public partial class MideVioApp : Application
             TrayIconManager.Shared.Dispose();
             try { SIPManager.Shared.Shutdown(); } catch { }
             MideVio.Features.Conversations.AttachmentPlayer.StopAll();
+            // Stop writes the conversations cache before the memory is let go.
+            Core.Conversations.ConversationsService.Shared.Stop();
             AppPaths.CleanMediaTemp();
         }
         base.OnExit(e);

@@ -507,8 +507,8 @@ internal static class ConversationsDemoData
                         window = new
                         {
                             open = !expired,
-                            seconds_left = expired ? 0 : 50000,
-                            templates_allowed = true,
+                            seconds_remaining = expired ? 0 : 50000,
+                            template_configured = true,
                         },
                     });
                 }
@@ -609,7 +609,7 @@ internal static class ConversationsDemoData
                         data = Agents.Select(a => new
                         {
                             id = a.Id,
-                            name = a.Name,
+                            username = a.Name,
                             role = a.Id == Me ? "admin" : "user",
                         }),
                     });
