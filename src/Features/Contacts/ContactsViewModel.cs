@@ -72,7 +72,7 @@ public sealed partial class ContactsViewModel : ObservableObject
             return DeviceContacts.Where(c =>
                 Contains(c.FullName, SearchQuery) ||
                 Contains(c.Company, SearchQuery) ||
-                c.Phones.Any(p => p.number.Contains(SearchQuery)) ||
+                c.Phones.Any(p => p.Number.Contains(SearchQuery)) ||
                 Contains(c.Email, SearchQuery)
             ).ToList();
         }
@@ -103,7 +103,11 @@ public sealed partial class ContactsViewModel : ObservableObject
             // A null Data leaves the previous list in place. The Ordinal sort is by code unit, so
             // uppercase names come before lowercase ones.
             if (resp.Data != null)
+            {
                 Contacts = resp.Data.OrderBy(c => c.FullName, StringComparer.Ordinal).ToList();
+                // The same list names callers in the call views.
+                ContactMatcher.Shared.UpdateAppContacts(Contacts);
+            }
         }
         catch (Exception)
         {
