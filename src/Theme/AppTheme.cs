@@ -107,6 +107,8 @@ public static class AppTheme
     public const double ButtonShadowOpacity = 0.3;
     public const double ButtonShadowRadius = 8;
 
+    public const double RadiusMD = 10;
+
     // ========== HELPERS ==========
     public static Color Hex(string hex)
     {

@@ -38,9 +38,9 @@ public sealed class RuleEditorSheet : UserControl
 
         var form = new StackPanel { Margin = new Thickness(20, 16, 20, 4) };
         form.Children.Add(FormSection("Estado", FormRow("Activado", WrapRight(_enabled))));
-        form.Children.Add(FormSection("Destino", FormRow("Número o extensión", _destination, width: 180)));
+        form.Children.Add(FormSection("Destino", FormRow("Número o extensión", _destination, controlWidth: 180)));
         if (ruleType == ForwardingType.NoAnswer)
-            form.Children.Add(FormSection("Tiempo sin respuesta", FormRow("Segundos", _timeout, width: 130)));
+            form.Children.Add(FormSection("Tiempo sin respuesta", FormRow("Segundos", _timeout, controlWidth: 130)));
         form.Children.Add(FormSection(null, FormNote("Los cambios se aplican directamente en la centralita.")));
 
         var footer = HStack(0, MacButton("Cancelar", () => Sheet.Dismiss(this), prominent: false), null /*spring*/, MacButton("Aplicar", Apply, prominent: true));

@@ -20,7 +20,7 @@ public static class Ui
 	/// </summary>
 	public static Style S(string key) => (Style)System.Windows.Application.Current.FindResource(key);
 
-	public static TextBlock Text(string text, string style, Brush? fg = null, FontWeight? weight = null)
+	public static TextBlock Text(string text, string style = "Body", Brush? fg = null, FontWeight? weight = null)
 	{
 		var tb = new TextBlock { Text = text, Style = S(style), VerticalAlignment = VerticalAlignment.Center };
 		if (fg != null) tb.Foreground = fg;
@@ -43,7 +43,7 @@ public static class Ui
 		VerticalAlignment = VerticalAlignment.Center
 	};
 
-	public static Border IconCircle(UIElement icon, System.Windows.Media.Color color, double diameter, double opacity = 0.12) => new()
+	public static Border IconCircle(UIElement icon, System.Windows.Media.Color color, double diameter = 40, double opacity = 0.12) => new()
 	{
 		Width = diameter,
 		Height = diameter,
