@@ -88,7 +88,7 @@ public static class AppSectionExtensions
     {
         AppSection.Switchboard => new[] { SidebarItem.Panel, SidebarItem.Queues, SidebarItem.Parked },
         AppSection.Conversations => new[] { SidebarItem.Conversations },
-        AppSection.Calls => new[] { SidebarItem.Calls },
+        AppSection.Calls => new[] { SidebarItem.Calls, SidebarItem.History },
         AppSection.Contacts => new[] { SidebarItem.Contacts },
         _ => new[] { SidebarItem.Settings, SidebarItem.ActivityLog },
     };

@@ -1,0 +1,50 @@
+using System.Windows;
+using System.Windows.Controls;
+using MideVio.Core.SIP;
+using MideVio.Features.Operator;
+using MideVio.Theme;
+
+namespace MideVio.Features.Logging;
+
+/// <summary>Registros: las entradas recientes del registro de actividad, la más nueva abajo.</summary>
+public sealed class ActivityLogView : UserControl
+{
+    private readonly ActivityLogManager _log = ActivityLogManager.Shared;
+    private readonly StackPanel _list = new() { Margin = new Thickness(16, 8, 16, 16) };
+    private readonly ScrollViewer _scroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+
+    public ActivityLogView()
+    {
+        Background = AppTheme.BackgroundBrush;
+        _scroll.Content = _list;
+        Content = _scroll;
+        Loaded += (_, _) => { _log.Changed += OnChanged; Render(); };
+        Unloaded += (_, _) => _log.Changed -= OnChanged;
+    }
+
+    // Entries come from any thread; the list is rebuilt on the UI thread.
+    private void OnChanged() => Dispatcher.BeginInvoke(Render);
+
+    private void Render()
+    {
+        _list.Children.Clear();
+        foreach (var e in _log.Entries)
+        {
+            var color = e.Level switch
+            {
+                LogLevel.Error => AppTheme.ErrorBrush,
+                LogLevel.Warning => AppTheme.WarningBrush,
+                LogLevel.Sent => AppTheme.PrimaryBrush,
+                LogLevel.Received => AppTheme.SuccessBrush,
+                _ => AppTheme.TextSecondaryBrush,
+            };
+            var message = OpUI.T(e.Message, "Footnote");
+            message.TextWrapping = TextWrapping.Wrap;
+            var row = OpUI.Row(10, [OpUI.Mono($"{e.Time:HH:mm:ss}", 12, FontWeights.Normal, AppTheme.TextTertiaryBrush),
+                OpUI.Mono($"{e.Category,-8}", 12, FontWeights.SemiBold, color), message], (UIElement?)null);
+            row.Margin = new Thickness(0, 2, 0, 2);
+            _list.Children.Add(row);
+        }
+        _scroll.ScrollToEnd();
+    }
+}
