@@ -41,11 +41,7 @@ public class TolerantEnumConverter<T> : JsonConverter<T> where T : struct, Enum
     public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         var raw = reader.TokenType == JsonTokenType.String ? reader.GetString() : null;
-        if (Match(raw) is { } found) return found;
-        if (raw == null && reader.TokenType == JsonTokenType.Number && reader.TryGetInt32(out var n)
-            && Enum.IsDefined(typeof(T), n))
-            return (T)Enum.ToObject(typeof(T), n);
-        return Fallback(raw);
+        return Match(raw) ?? Fallback(raw);
     }
 
     protected virtual T Fallback(string? raw)
@@ -119,7 +115,6 @@ public static class Json
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         PropertyNameCaseInsensitive = true,
-        NumberHandling = JsonNumberHandling.AllowReadingFromString,
         Converters = { new TolerantEnumConverterFactory(), new FlexibleDateConverter() },
     };
 
