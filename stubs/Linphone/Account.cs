@@ -21,7 +21,7 @@ public sealed class Account
 
     internal Account(Core core, AccountParams p) { _core = core; _params = p; }
 
-    public RegistrationState State { get; private set; } = RegistrationState.None;
+    private RegistrationState _state = RegistrationState.None;
 
     public AccountParams Params
     {
@@ -37,13 +37,13 @@ public sealed class Account
             if (_core.HasCredentials(this)) Report(RegistrationState.Ok, "Registration successful");
             else Report(RegistrationState.Failed, "Unauthorized");
         }
-        else if (State is RegistrationState.Ok or RegistrationState.Progress)
+        else if (_state is RegistrationState.Ok or RegistrationState.Progress)
             Report(RegistrationState.Cleared, "Unregistration done");
     }
 
     private void Report(RegistrationState state, string message) => _core.Later(() =>
     {
-        State = state;
+        _state = state;
         _core.Listener.Registration(_core, this, state, message);
     });
 }
@@ -60,19 +60,18 @@ public sealed class Call
 
     internal Call(Core core, Address remote) { _core = core; RemoteAddress = remote; }
 
+    private CallState _state = CallState.Idle;
+
     public Address? RemoteAddress { get; }
-    public CallState State { get; private set; } = CallState.Idle;
     public Reason Reason { get; private set; } = Reason.None;
-    /// <summary>Keypad tones sent so far.</summary>
-    public string DtmfSent { get; private set; } = "";
 
     internal void Move(params CallState[] states)
     {
         foreach (var s in states)
             _core.Later(() =>
             {
-                if (State is CallState.Released) return;
-                State = s;
+                if (_state is CallState.Released) return;
+                _state = s;
                 _core.Listener.CallState(_core, this, s, s.ToString());
             });
     }
@@ -89,7 +88,8 @@ public sealed class Call
         Terminate();
     }
 
-    public void SendDtmf(sbyte dtmf) => DtmfSent += (char)dtmf;
+    /// <summary>With no media stream there is nothing to carry the tone.</summary>
+    public void SendDtmf(sbyte dtmf) { }
 
     /// <summary>A blind transfer: the far end takes the REFER and this leg ends.</summary>
     public void TransferTo(Address? referTo)
@@ -108,21 +108,13 @@ public sealed class Content
 public sealed class Event
 {
     private readonly Core _core;
-    private readonly Dictionary<string, string> _headers = new();
 
-    internal Event(Core core, Address resource, string name) { _core = core; Resource = resource; Name = name; }
+    internal Event(Core core) => _core = core;
 
-    public Address Resource { get; }
-    public string Name { get; }
-    public SubscriptionState State { get; private set; }
+    /// <summary>No SUBSCRIBE goes out, so its headers go nowhere.</summary>
+    public void AddCustomHeader(string name, string value) { }
 
-    public void AddCustomHeader(string name, string value) => _headers[name] = value;
+    public void SendSubscribe(Content? body) { }
 
-    public void SendSubscribe(Content? body) => State = SubscriptionState.Active;
-
-    public void Terminate() => _core.Later(() =>
-    {
-        State = SubscriptionState.Terminated;
-        _core.Listener.Subscription(_core, this, State);
-    });
+    public void Terminate() => _core.Later(() => _core.Listener.Subscription(_core, this, SubscriptionState.Terminated));
 }

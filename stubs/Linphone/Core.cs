@@ -23,14 +23,14 @@ public sealed class Core
     private readonly List<Account> _accounts = new();
     private readonly List<AuthInfo> _authInfos = new();
 
+    private bool _running;
+
     public CoreListener Listener { get; } = new();
-    public bool IsRunning { get; private set; }
 
     public string? RootCa { get; set; }
     public bool RingDuringIncomingEarlyMedia { get; set; }
     public bool PushNotificationEnabled { get; set; }
     public NatPolicy? NatPolicy { get; set; }
-    public string UserAgent { get; private set; } = "";
     public bool VideoCaptureEnabled { get; set; }
     public bool VideoDisplayEnabled { get; set; }
     public bool EchoCancellationEnabled { get; set; }
@@ -57,21 +57,21 @@ public sealed class Core
     public bool IsPluginLoaded(string name) => false;
     public void ReloadMsPlugins(string? path) { }
     public void ReloadSoundDevices() { }
-    public void SetUserAgent(string name, string? version) => UserAgent = $"{name}/{version}";
+    public void SetUserAgent(string name, string? version) { }
     public NatPolicy CreateNatPolicy() => new();
 
-    public void Start() => IsRunning = true;
+    public void Start() => _running = true;
 
     public void Stop()
     {
-        IsRunning = false;
+        _running = false;
         _pending.Clear();
     }
 
     /// <summary>Raises the next pending callback, if any.</summary>
     public void Iterate()
     {
-        if (IsRunning && _pending.Count > 0) _pending.Dequeue()();
+        if (_running && _pending.Count > 0) _pending.Dequeue()();
     }
 
     internal void Later(Action action) => _pending.Enqueue(action);
@@ -112,7 +112,7 @@ public sealed class Core
     public void StartEchoCancellerCalibration() =>
         Later(() => Listener.Calibration(this, EcCalibratorStatus.Failed, 0));
 
-    public Event CreateSubscribe(Address resource, string eventName, int expires) => new(this, resource, eventName);
+    public Event CreateSubscribe(Address resource, string eventName, int expires) => new(this);
 }
 
 public sealed class Transports
@@ -135,8 +135,9 @@ public sealed class PayloadType(string mimeType, int clockRate)
 {
     public string MimeType { get; } = mimeType;
     public int ClockRate { get; } = clockRate;
-    public bool Enabled { get; private set; } = true;
-    public void Enable(bool enabled) => Enabled = enabled;
+
+    /// <summary>No offer is ever sent, so the choice has nowhere to go.</summary>
+    public void Enable(bool enabled) { }
 }
 
 public sealed class AudioDevice

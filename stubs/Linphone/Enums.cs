@@ -17,13 +17,13 @@ public enum Reason
 
 public enum TransportType { Udp, Tcp, Tls }
 
-public enum SubscriptionState { Active, Terminated, Error }
+public enum SubscriptionState { Terminated, Error }
 
 /// <summary>With no audio device there is nothing to measure: calibration reports Failed.</summary>
-public enum EcCalibratorStatus { Done, Failed }
+public enum EcCalibratorStatus { Failed }
 
-public enum MediaEncryption { None, SRTP }
+public enum MediaEncryption { SRTP }
 
-public enum LogLevel { Debug, Message, Warning, Error }
+public enum LogLevel { Warning }
 
-public enum LogCollectionState { Disabled, Enabled }
+public enum LogCollectionState { Disabled }

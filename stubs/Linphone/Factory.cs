@@ -9,14 +9,14 @@ public sealed class Factory
     public string? MspluginsDir { get; set; }
     public string? DataDir { get; set; }
     public string? ConfigDir { get; set; }
-    public LogCollectionState LogCollection { get; private set; }
 
-    public void EnableLogCollection(LogCollectionState state) => LogCollection = state;
+    /// <summary>The engine writes no log files here.</summary>
+    public void EnableLogCollection(LogCollectionState state) { }
 
     public Core CreateCore(string? configPath, string? factoryConfigPath, IntPtr systemContext) => new();
 
     public AuthInfo CreateAuthInfo(string username, string? userid, string? passwd, string? ha1, string? realm,
-        string? domain) => new(username, passwd, domain);
+        string? domain) => new(username);
 
     /// <summary>Parses "sip:user@host[:port]"; anything else gives null.</summary>
     public Address? CreateAddress(string uri) => Address.Parse(uri);
@@ -25,21 +25,18 @@ public sealed class Factory
 public sealed class LoggingService
 {
     public static LoggingService Instance { get; } = new();
-    public LogLevel LogLevel { get; set; } = LogLevel.Message;
+    public LogLevel LogLevel { get; set; }
 }
 
-public sealed class AuthInfo(string username, string? password, string? domain)
+/// <summary>Credentials for one user; with no server there is no password to check.</summary>
+public sealed class AuthInfo(string username)
 {
-    public string Username { get; } = username;
-    public string? Password { get; } = password;
-    public string? Domain { get; } = domain;
+    internal string Username { get; } = username;
 }
 
 public sealed class Address
 {
     public string? Username { get; private init; }
-    public string Domain { get; private init; } = "";
-    public int Port { get; private init; }
     public string? DisplayName { get; set; }
     public TransportType Transport { get; set; }
 
@@ -51,10 +48,9 @@ public sealed class Address
         var user = at >= 0 ? rest[..at] : null;
         var host = at >= 0 ? rest[(at + 1)..] : rest;
         var colon = host.LastIndexOf(':');
-        var port = 0;
-        if (colon >= 0 && !int.TryParse(host[(colon + 1)..], out port)) return null;
+        if (colon >= 0 && !int.TryParse(host[(colon + 1)..], out _)) return null;
         if (colon >= 0) host = host[..colon];
         if (host.Length == 0 || user == "") return null;
-        return new Address { Username = user, Domain = host, Port = port };
+        return new Address { Username = user };
     }
 }

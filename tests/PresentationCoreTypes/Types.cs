@@ -1,3 +1,5 @@
+// Test-only stand-in for WPF's PresentationCore: the types models name in JSON-ignored
+// properties, and a PNG encoder for the conversations demo world's images. Nothing else.
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
