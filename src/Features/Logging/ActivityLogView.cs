@@ -22,8 +22,14 @@ public sealed class ActivityLogView : UserControl
         Unloaded += (_, _) => _log.Changed -= OnChanged;
     }
 
-    // Entries come from any thread; the list is rebuilt on the UI thread.
-    private void OnChanged() => Dispatcher.BeginInvoke(Render);
+    private int _renderQueued;
+
+    // Entries come from any thread; a burst of them is rebuilt once, on the UI thread.
+    private void OnChanged()
+    {
+        if (Interlocked.Exchange(ref _renderQueued, 1) == 0)
+            Dispatcher.BeginInvoke(() => { _renderQueued = 0; Render(); });
+    }
 
     private void Render()
     {
