@@ -18,13 +18,14 @@ public static class AppPaths
     public static string LinphoneDir => Directory.CreateDirectory(Path.Combine(DataDir, "linphone")).FullName;
 
     /// <summary>Downloaded attachments opened or played from the conversations view.</summary>
-    public static string MediaTempDir => Directory.CreateDirectory(
-        Path.Combine(Path.GetTempPath(), "MideVio", "media")).FullName;
+    public static string MediaTempDir => Directory.CreateDirectory(MediaTempPath).FullName;
+
+    private static string MediaTempPath => Path.Combine(Path.GetTempPath(), "MideVio", "media");
 
     /// <summary>Deletes the media temp folder; files still open are left.</summary>
     public static void CleanMediaTemp()
     {
-        try { Directory.Delete(Path.Combine(Path.GetTempPath(), "MideVio", "media"), recursive: true); }
+        try { Directory.Delete(MediaTempPath, recursive: true); }
         catch { }
     }
 }

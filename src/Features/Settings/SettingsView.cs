@@ -18,7 +18,7 @@ public sealed class SettingsView : UserControl
 {
     private readonly SIPManager _sip = SIPManager.Shared;
     private readonly TextBlock _registration = new() { VerticalAlignment = VerticalAlignment.Center };
-    private readonly Button _connection = Ui.MacButton("", () => { });
+    private readonly Button _connection;
     private readonly Slider _mic = new() { Minimum = -15, Maximum = 6, TickFrequency = 1, IsSnapToTickEnabled = true };
     private readonly Slider _playback = new() { Minimum = -15, Maximum = 6, TickFrequency = 1, IsSnapToTickEnabled = true };
     private readonly Button _calibrate;
@@ -35,11 +35,11 @@ public sealed class SettingsView : UserControl
         echo.Checked += (_, _) => _sip.SetEchoCancellation(true);
         echo.Unchecked += (_, _) => _sip.SetEchoCancellation(false);
         _calibrate = Ui.MacButton("Calibrar", _sip.CalibrateEchoCanceller);
-        _connection.Click += (_, _) =>
+        _connection = Ui.MacButton("", () =>
         {
             if (_sip.RegistrationState.Kind is SIPRegistrationKind.Registered or SIPRegistrationKind.Registering) _sip.DisconnectByUser();
             else if (!_sip.RestoreFromKeychain()) Notices.Error("No hay una cuenta SIP guardada: configúrala primero");
-        };
+        });
 
         var form = new StackPanel { Margin = new Thickness(24, 20, 24, 20), MaxWidth = 640 };
         form.Children.Add(Ui.Text("Ajustes", "Title2"));
