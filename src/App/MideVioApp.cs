@@ -103,7 +103,7 @@ public partial class MideVioApp : Application
             TrayIconManager.Shared.Dispose();
             try { SIPManager.Shared.Shutdown(); } catch { }
             MideVio.Features.Conversations.AttachmentPlayer.StopAll();
-            // Stop writes the conversations cache before the memory is let go.
+            // Stop writes the conversations cache before the memory is let go (only if it was started).
             Core.Conversations.ConversationsService.Shared.Stop();
             AppPaths.CleanMediaTemp();
         }

@@ -81,6 +81,8 @@ public sealed class MainSidebarView : UserControl
         if (!VisibleSections().Contains(item.Section())) item = VisibleSections().First().Tabs()[0];
         _selected = item;
         _content.Content = item.Destination();
+        // The Conversaciones badge counts from the start, not only once that tab has been opened.
+        if (_provisioning.OperatorEnabled) _conversations.Start();
         RenderBar();
     }
 
@@ -130,6 +132,9 @@ public sealed class MainSidebarView : UserControl
             var button = OpUI.Plain(OpUI.Box(label, selected ? AppTheme.PrimaryBrush : AppTheme.SurfaceBrush, 6, new Thickness(14, 4, 14, 4)),
                 () => Select(tab), tab.TabTitle());
             button.Margin = new Thickness(2, 0, 2, 0);
+            // A call dragged over another tab opens it, so it can be dropped there (Extensiones ↔ Aparcadas).
+            button.AllowDrop = true;
+            button.DragEnter += (_, _) => { if (tab != _selected) Select(tab); };
             _tabs.Children.Add(button);
         }
     }

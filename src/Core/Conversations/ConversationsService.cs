@@ -122,7 +122,9 @@ public sealed partial class ConversationsService : ObservableObject
 
     public void Stop()
     {
-        _pollCts?.Cancel();
+        // Never started (cache never loaded): saving now would overwrite the saved cache with nothing.
+        if (_pollCts == null) return;
+        _pollCts.Cancel();
         _pollCts = null;
         // Se vuelca la cache y se vacía la memoria: la próxima sesión no hereda nada en memoria.
         SaveCache(force: true);

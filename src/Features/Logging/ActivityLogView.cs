@@ -46,10 +46,13 @@ public sealed class ActivityLogView : UserControl
             };
             var message = OpUI.T(e.Message, "Footnote");
             message.TextWrapping = TextWrapping.Wrap;
-            var row = OpUI.Row(10, [OpUI.Mono($"{e.Time:HH:mm:ss}", 12, FontWeights.Normal, AppTheme.TextTertiaryBrush),
-                OpUI.Mono($"{e.Category,-8}", 12, FontWeights.SemiBold, color), message], (UIElement?)null);
-            row.Margin = new Thickness(0, 2, 0, 2);
-            _list.Children.Add(row);
+            message.Margin = new Thickness(10, 0, 0, 0);
+            var stamp = OpUI.H(10, OpUI.Mono($"{e.Time:HH:mm:ss}", 12, FontWeights.Normal, AppTheme.TextTertiaryBrush),
+                OpUI.Mono($"{e.Category,-8}", 12, FontWeights.SemiBold, color));
+            stamp.VerticalAlignment = VerticalAlignment.Top;
+            DockPanel.SetDock(stamp, Dock.Left);
+            // The message is the last child of the DockPanel: it takes the remaining width and wraps.
+            _list.Children.Add(new DockPanel { Margin = new Thickness(0, 2, 0, 2), Children = { stamp, message } });
         }
         _scroll.ScrollToEnd();
     }
