@@ -41,6 +41,7 @@ public static class ConversationEnumExtensions
     {
         ConversationStatus.Ai => "IA",
         ConversationStatus.Waiting => "En espera",
+        ConversationStatus.PendingHuman => "Pide una persona",
         ConversationStatus.Closed => "Cerrada",
         _ => "Activa"
     };
@@ -49,6 +50,7 @@ public static class ConversationEnumExtensions
     {
         ConversationStatus.Ai => AppTheme.Info,
         ConversationStatus.Waiting => AppTheme.Warning,
+        ConversationStatus.PendingHuman => AppTheme.AccentOrange,
         ConversationStatus.Closed => AppTheme.TextTertiary,
         _ => AppTheme.Success
     };

@@ -50,7 +50,8 @@ public sealed class ConversationsView : UserControl
     {
         _input.Style = OpUI.S("RoundedTextBox");
         Mac.SetPlaceholder(_input, "Escribe un mensaje…");
-        _input.KeyDown += (_, e) =>
+        // Preview: with AcceptsReturn the TextBox handles Enter itself before KeyDown.
+        _input.PreviewKeyDown += (_, e) =>
         {
             // Intro envía; Mayús+Intro salta de línea.
             if (e.Key == Key.Enter && Keyboard.Modifiers != ModifierKeys.Shift) { e.Handled = true; Send(); }
@@ -120,6 +121,7 @@ public sealed class ConversationsView : UserControl
             _service.Updated -= RenderList;
             _service.SetVisible(false);
             _poll.Stop();
+            AttachmentPlayer.StopAll();   // its audio view is gone with the view
         };
         RenderDetail();
     }
@@ -204,7 +206,8 @@ public sealed class ConversationsView : UserControl
         {
             var messages = await _service.PollMessages(id);
             var attachmentsChanged = await _attachments.Refresh(id);
-            if (_open?.Id != id || (messages.Count == _messages.Count && !attachmentsChanged)) return;
+            // Past 500 messages the count stays put, so the newest message is compared too.
+            if (_open?.Id != id || (messages.Count == _messages.Count && messages.LastOrDefault()?.Id == _messages.LastOrDefault()?.Id && !attachmentsChanged)) return;
             _messages = messages;
             RenderMessages();
         }
@@ -252,8 +255,23 @@ public sealed class ConversationsView : UserControl
             try { await run(); Notices.Success(done); }
             catch (Exception e) { Notices.Error($"No se pudo: {e.Message}"); }
             await _service.Refresh();
-            if (_service.Find(conv.Id) is { } fresh && _open?.Id == conv.Id) { _open = fresh; await Poll(conv.Id); RenderDetail(); }
+            await Reopen(conv.Id);
         });
+
+    // A full sync drops a chat that left the open list (Cerrar), so the open one is read again
+    // (OpenConversation also stores it) and shown as it now is: a closed one read-only.
+    private async Task Reopen(int id)
+    {
+        try
+        {
+            var (fresh, messages) = await _service.OpenConversation(id);
+            if (fresh == null || _open?.Id != id) return;
+            _open = fresh;
+            _messages = messages;
+            RenderDetail();
+        }
+        catch { /* la ficha sigue como estaba */ }
+    }
 
     private ContextMenu TransferMenu()
     {
@@ -275,6 +293,7 @@ public sealed class ConversationsView : UserControl
                         try { await _service.Transfer(conv.Id, a.Id); Notices.Success($"Transferida a {a.DisplayName}"); }
                         catch (Exception e) { Notices.Error($"No se pudo transferir: {e.Message}"); }
                         await _service.Refresh();
+                        await Reopen(conv.Id);
                     }));
                 if (agents.Count == 0) menu.Items.Add(OpUI.Disabled("No hay agentes disponibles"));
             }
@@ -284,6 +303,7 @@ public sealed class ConversationsView : UserControl
 
     private void RenderMessages()
     {
+        AttachmentPlayer.StopAll();   // the audio views are rebuilt: none may play on without its control
         _messagesPanel.Children.Clear();
         if (_open is not { } conv) return;
         var translate = TranslationMode != ChatTranslationMode.Off;
