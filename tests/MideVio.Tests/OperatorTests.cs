@@ -77,6 +77,27 @@ public class OperatorTests
     }
 
     [Fact]
+    public async Task ParkedCallsNeverShareALot()
+    {
+        var peers = Enumerable.Range(0, 3).Select(_ => $"8{Random.Shared.Next(10_000_000, 99_999_999)}").ToList();
+        foreach (var peer in peers) await Act(_service.Originate(peer, "400"));
+        await _service.Refresh();
+        ParkedCall ParkedOf(string peer) => _service.Parked.Single(p => p.PeerNumber == peer);
+
+        await Act(_service.Park(CallOf("400", peers[0])));
+        await Act(_service.Park(CallOf("400", peers[1])));
+        await _service.Refresh();
+        await Act(_service.Retrieve(ParkedOf(peers[0]), "400"));
+        await Act(_service.Park(CallOf("400", peers[2])));
+        await _service.Refresh();
+        Assert.Equal(_service.Parked.Count, _service.Parked.Select(p => p.Id).Distinct().Count());
+
+        await Act(_service.Retrieve(ParkedOf(peers[2]), "400"));
+        await _service.Refresh();
+        Assert.Contains(_service.Parked, p => p.PeerNumber == peers[1]);
+    }
+
+    [Fact]
     public void PanelFiltersAndGroups()
     {
         var exts = new List<OperatorExtensionDTO>

@@ -340,11 +340,10 @@ public static class OperatorDemoData
                 e.Presence = e.Dnd ? PresenceState.Dnd : PresenceState.Available;
 
             const int firstLot = 701;
-            // The lot number is 701 plus the count of calls currently parked. Once a parked call
-            // is retrieved the count drops, so a later park can reuse a lot that is still held by
-            // another entry. With 701 and 702 parked and 701 retrieved, the next park gets "702"
-            // again and a duplicate id "p-702".
-            var lot = (firstLot + _parked.Count).ToString();
+            // The lowest lot from 701 up that no parked call holds: with 701 and 702 parked and
+            // 701 retrieved, the next park gets "701" again.
+            var lot = Enumerable.Range(firstLot, _parked.Count + 1)
+                .Select(n => n.ToString()).First(l => _parked.All(p => p.Lot != l));
             _parked.Add(new ParkedCall
             {
                 Id = $"p-{lot}", Lot = lot, PeerNumber = c.PeerNumber, PeerName = c.PeerName,

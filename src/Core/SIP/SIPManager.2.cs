@@ -542,6 +542,8 @@ public sealed partial class SIPManager : ObservableObject
                 if (active != null && active.State != ActiveCallState.Active)
                 {
                     active.State = ActiveCallState.Active;
+                    active.IsOnHold = false;   // also the far end's resume after PausedByRemote
+                    if (active.StartTime != null) break;   // the timer and the report stay on the first answer
                     active.StartTime = DateTime.Now;
                     if (active.Direction == CallDirection.Outbound)
                         CallManager.Shared.ReportOutgoingCallConnected();

@@ -133,6 +133,12 @@ public partial class ContactsView
 
     private void RenderAppContacts()
     {
+        // A failed request is not an empty directory.
+        if (_viewModel.Error is { } error)
+        {
+            ShowMessage("exclamationmark.triangle", error, "Comprueba la conexión y pulsa Actualizar.");
+            return;
+        }
         // An empty result with an empty query means the source has no contacts; otherwise the
         // search matched nothing.
         if (_viewModel.FilteredContacts.Count == 0)
