@@ -66,6 +66,17 @@ public class ConversationsTests
     }
 
     [Fact]
+    public async Task StoppedWhileAsleepTheViewCanStillComeBack()
+    {
+        _service.Start();
+        await Task.Delay(200);
+        _service.Stop();
+        await Task.Delay(200);
+        _service.SetVisible(true);
+        _service.SetVisible(false);
+    }
+
+    [Fact]
     public void WhatsAppRefusesWhatItCannotTake()
     {
         var jpeg = new byte[6 << 20];
@@ -73,6 +84,7 @@ public class ConversationsTests
         Assert.Contains("demasiado grande", AttachmentsService.WhatsAppProblem("foto.jpg", jpeg));
         Assert.Null(AttachmentsService.WhatsAppProblem("informe.pdf", jpeg));
         Assert.Contains("no admite este tipo", AttachmentsService.WhatsAppProblem("setup.exe", [1, 2, 3]));
+        Assert.Null(AttachmentsService.WhatsAppProblem("captura", [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0]));
         Assert.Contains("opus", AttachmentsService.WhatsAppProblem("nota.ogg", Encoding.ASCII.GetBytes("OggS vorbis, not opus")));
         Assert.Null(AttachmentsService.WhatsAppProblem("nota.ogg", File.ReadAllBytes(Path.Combine("Data", "tone.opus"))));
     }

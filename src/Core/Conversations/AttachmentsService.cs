@@ -265,8 +265,8 @@ public sealed class AttachmentsService
         if (MimeByExtension.TryGetValue(Path.GetExtension(fileName), out var mime)) { return mime; }
         // Sin extensión reconocible: la firma del propio archivo.
         if (head.Length >= 3 && head[0] == 0xFF && head[1] == 0xD8) { return "image/jpeg"; }
-        // The eight-byte PNG signature.
-        if (head.Length >= 8 && head[..8].SequenceEqual("\x89PNG\r\n\x1a\n"u8)) { return "image/png"; }
+        // The eight-byte PNG signature: 0x89 apart, since a UTF-8 literal would encode it as two bytes.
+        if (head.Length >= 8 && head[0] == 0x89 && head[1..8].SequenceEqual("PNG\r\n\x1a\n"u8)) { return "image/png"; }
         if (head.Length >= 5 && head[..5].SequenceEqual("%PDF-"u8)) { return "application/pdf"; }
         // This value is never in the table, so WhatsAppProblem always rejects unrecognised files.
         return "application/octet-stream";

@@ -55,6 +55,7 @@ public sealed partial class ConversationsService : ObservableObject
     private CancellationTokenSource? _pollCts;
     private CancellationTokenSource? _sleepCts;
     private int _failures;
+    private int _session;   // ClearMemory counts it up: a sync begun before Stop/Wipe keeps nothing
     private bool _lastFailureAuth;
     private bool _visible;
     private ConversationChannel? _watchedChannel;
@@ -114,7 +115,7 @@ public sealed partial class ConversationsService : ObservableObject
                 // early. Cancelling the outer source ends the loop through the outer catch.
                 try { await Task.Delay(NextDelay(), sleep.Token); }
                 catch (TaskCanceledException) when (!cts.IsCancellationRequested) { /* wake */ }
-                _sleepCts = null;
+                finally { _sleepCts = null; }   // also when Stop ends the loop: SetVisible must not wake a disposed source
             }
         }
         catch (TaskCanceledException) { }
@@ -146,7 +147,7 @@ public sealed partial class ConversationsService : ObservableObject
     {
         _store.Clear(); _messages.Clear(); _loaded.Clear();
         _windows.Clear(); _windowsAt.Clear(); _pollsSinceFull.Clear();
-        _serverTime = null; _incremental = null; _lastFullSync = DateTime.MinValue;
+        _serverTime = null; _incremental = null; _lastFullSync = DateTime.MinValue; _session++;
         UnreadTotal = 0; HasLoadedOnce = false;
         AttachmentsService.Shared.Clear();
     }
@@ -199,22 +200,25 @@ public sealed partial class ConversationsService : ObservableObject
         if (_refreshing) { _refreshAgain = true; return; }
         _refreshing = true;
         _refreshAgain = false;
+        var session = _session;
         try
         {
             // Re-anclaje periódico con un barrido completo; entre medias, incremental.
             if (_incremental != true || _serverTime == null || DateTime.UtcNow - _lastFullSync >= FullSyncEvery)
-                await FullSync();
+                await FullSync(session);
             else
-                await IncrementalSync();
+                await IncrementalSync(session);
 
             // Cerradas: lazy por pestaña abierta, una vez por sesión y solo con la IU visible.
             if (_visible && _watchingClosed && _watchedChannel is { } ch && !_loaded.Contains(Key(ch, closed: true)))
-                await FetchClosed(ch);
+                await FetchClosed(ch, session);
 
             _failures = 0;
             IsOnline = true;
             LastError = null;
         }
+        // Stop or Wipe cleared the store while the sync waited on the network: nothing is kept or saved.
+        catch (Exception) when (session != _session) { return; }
         catch (Exception e)
         {
             _failures++;
@@ -244,7 +248,7 @@ public sealed partial class ConversationsService : ObservableObject
     /// <summary>Primer refresco y cada 30 min: carga los canales abiertos (voz solo si el
     /// servidor admite incremental o con su pestaña delante), reemplaza el conjunto abierto de
     /// cada canal y descarta los que ya no vienen (finalizados o archivados en otro puesto).</summary>
-    private async Task FullSync()
+    private async Task FullSync(int session)
     {
         foreach (var ch in Channels)
         {
@@ -254,7 +258,7 @@ public sealed partial class ConversationsService : ObservableObject
             if (ch == ConversationChannel.Voice && _incremental != true
                 && !(_visible && _watchedChannel == ConversationChannel.Voice)) continue;
 
-            var (list, serverTime) = await FetchList(ch, null, 0);
+            var (list, serverTime) = await FetchList(ch, null, 0, session);
             var ids = list.Select(c => c.Id).ToHashSet();
             // Open conversations of this channel that are missing from the fresh list are dropped
             // locally. Closed ones are kept, because the open list never includes them.
@@ -277,11 +281,12 @@ public sealed partial class ConversationsService : ObservableObject
         _lastFullSync = DateTime.UtcNow;
     }
 
-    private async Task IncrementalSync()
+    private async Task IncrementalSync(int session)
     {
         // _serverTime is non-null here because Refresh only takes this path when it is set.
         var query = new Dictionary<string, string> { ["compact"] = "1", ["updated_since"] = _serverTime! };
         var response = await _api.Request<ConvResponse<List<Conversation>>>(APIEndpoint.ConvList, query: query);
+        if (session != _session) throw new OperationCanceledException();
         if (!response.Success) throw new InvalidOperationException(response.Error ?? "El servidor rechazó la sincronización");
 
         foreach (var c in response.Data ?? []) Upsert(c);
@@ -292,20 +297,21 @@ public sealed partial class ConversationsService : ObservableObject
         else _incremental = false;
     }
 
-    private async Task FetchClosed(ConversationChannel ch)
+    private async Task FetchClosed(ConversationChannel ch, int session)
     {
-        var (list, _) = await FetchList(ch, "closed", ClosedLimit);
+        var (list, _) = await FetchList(ch, "closed", ClosedLimit, session);
         foreach (var c in list) Upsert(c);
         _loaded.Add(Key(ch, closed: true));
     }
 
     private async Task<(List<Conversation> Items, string? ServerTime)> FetchList(
-        ConversationChannel channel, string? status, int limit)
+        ConversationChannel channel, string? status, int limit, int session)
     {
         var query = new Dictionary<string, string> { ["channel"] = TolerantEnumConverter<ConversationChannel>.ApiValue(channel), ["compact"] = "1" };
         if (status != null) query["status"] = status;
         if (limit > 0) query["limit"] = limit.ToString();
         var response = await _api.Request<ConvResponse<List<Conversation>>>(APIEndpoint.ConvList, query: query);
+        if (session != _session) throw new OperationCanceledException();
         if (!response.Success) throw new InvalidOperationException(response.Error ?? "El servidor rechazó la lista");
         return (
             (response.Data ?? []).Where(c => c.Channel == channel
