@@ -354,9 +354,8 @@ namespace MideVio.Core.Network
 
                         IsActivating = true;
                         // The host is stored only after it passes TrustedServerHost. Without a
-                        // base URL, no provisioning data is written here.
-                        if (response.Server?.BaseUrl is string serverUrl)
-                            StoreProvisionData(response, TrustedServerHost(serverUrl, response.Server.Slug));
+                        // base URL it falls back to the slug, then to the default server.
+                        StoreProvisionData(response, TrustedServerHost(response.Server?.BaseUrl ?? "", response.Server?.Slug));
 
                         if (response.RefreshToken is string refreshToken)
                             _keychain.Save(refreshToken, KeychainManager.Key.RefreshToken);

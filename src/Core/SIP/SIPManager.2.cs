@@ -508,8 +508,8 @@ public sealed partial class SIPManager : ObservableObject
                 string detail = string.IsNullOrEmpty(message) ? "Fallo de registro" : message;
                 RegistrationState = SIPRegistrationState.Failed(detail);
                 _log.Log("REGISTER FAILED: " + detail, LogLevel.Error, "SIP");
-                // Every failed registration, including those from retries, calls this. The backoff
-                // is restarted each time by cancelling the previous one.
+                // Every failed registration, including those from retries, calls this. A backoff
+                // that is running keeps going with its next, longer delay.
                 ScheduleReconnect();
                 break;
             case Linphone.RegistrationState.Cleared:
@@ -552,15 +552,15 @@ public sealed partial class SIPManager : ObservableObject
                 break;
 
             case CallState.IncomingReceived:
-                _currentLinphoneCall = call;
                 string callerNumber = call.RemoteAddress?.Username ?? "Desconocido";
                 string? callerName = string.IsNullOrEmpty(call.RemoteAddress?.DisplayName) ? null : call.RemoteAddress!.DisplayName;
                 _log.Log($"Llamada ENTRANTE de {callerName ?? callerNumber}", LogLevel.Received, "CALL");
 
-                // A second INVITE while an incoming call is already pending and shown does not
-                // replace it. It is still stored as the current engine call above.
-                if (ActiveCall == null || !IncomingCallPending)
+                // A second INVITE while a call is ringing or under way does not replace it: the
+                // screen and the engine call handle stay with that call.
+                if (ActiveCall is null or { State: ActiveCallState.Ended })
                 {
+                    _currentLinphoneCall = call;
                     ActiveCall = new ActiveCall(callerNumber, callerName, CallDirection.Inbound, ActiveCallState.Ringing);
                     IncomingCallPending = true;
                     CallManager.Shared.ReportIncomingCall(callerNumber, callerName,
@@ -586,6 +586,8 @@ public sealed partial class SIPManager : ObservableObject
 
             case CallState.End:
                 _log.Log($"Llamada FINALIZADA: {message}", LogLevel.Info, "CALL");
+                // The end of an untracked second INVITE leaves the tracked call alone.
+                if (_currentLinphoneCall != null && call != _currentLinphoneCall) break;
                 if (ActiveCall is { } ended)
                 {
                     // The duration counts from answer, not from ring, and is cut down to whole
@@ -631,6 +633,7 @@ public sealed partial class SIPManager : ObservableObject
 
             case CallState.Error:
                 _log.Log($"Call ERROR: {message}", LogLevel.Error, "CALL");
+                if (_currentLinphoneCall != null && call != _currentLinphoneCall) break;
                 // The reason is turned into short Spanish text. The raw engine message is shown
                 // only for reasons not in the list.
                 LastCallError = CallErrorText(call.Reason, message);
@@ -678,9 +681,11 @@ public sealed partial class SIPManager : ObservableObject
 
     private async void ClearCallAfterDelay()
     {
-        // Half a second lets the ended state be displayed. Any new ActiveCall set in that time is
-        // cleared too, together with the engine call handle.
+        // Half a second lets the ended state be displayed. A call begun in that time (dialled
+        // again, or a new INVITE) keeps its screen and its engine call handle.
+        var ended = ActiveCall;
         await Task.Delay(500);
+        if (ActiveCall != ended) return;
         ActiveCall = null;
         _currentLinphoneCall = null;
         IncomingCallPending = false;
@@ -897,6 +902,13 @@ public sealed partial class SIPManager : ObservableObject
         CallManager.Shared.EndCurrentCall();
     }
 
+    // Each new call, like no call, starts with the engine microphone as the call shows it, so a
+    // mute never outlives the call it was made in.
+    partial void OnActiveCallChanged(ActiveCall? value)
+    {
+        if (_core != null) _core.MicEnabled = !(value?.IsMuted ?? false);
+    }
+
     public void ToggleMute()
     {
         // With no active call this always turns the microphone off. The core microphone is changed
@@ -1093,8 +1105,8 @@ public sealed partial class SIPManager : ObservableObject
 
     private async void ScheduleReconnect()
     {
-        // Only one backoff sequence runs at a time. Starting a new one cancels the previous one.
-        _reconnectCts?.Cancel();
+        // Only one backoff sequence runs at a time: a failure of its own retry does not restart it.
+        if (_reconnectCts is { IsCancellationRequested: false }) return;
         var cts = new CancellationTokenSource();
         _reconnectCts = cts;
 
@@ -1122,6 +1134,7 @@ public sealed partial class SIPManager : ObservableObject
             _log.Log("Reconexión fallida tras 4 intentos — reconectar manualmente", LogLevel.Error, "SIP");
         }
         catch (TaskCanceledException) { }
+        finally { if (_reconnectCts == cts) _reconnectCts = null; }
     }
 
     private void AttemptReconnect()
