@@ -68,11 +68,11 @@ public sealed record User
             // Splitting on spaces with empty entries dropped means repeated or leading spaces
             // never yield an empty part, so parts[i][0] always exists.
             string[] parts = Name.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
-            // "ana maria lopez" gives "AM"; a single word "bob" gives "BO"; a name of two or fewer
+            // "ana maria lopez" gives "AM"; a single word "bob" gives "BO"; a word of two or fewer
             // characters is used whole, and an empty name gives "".
             return parts.Length >= 2
                 ? $"{parts[0][0]}{parts[1][0]}".ToUpperInvariant()
-                : (Name.Length > 2 ? Name[..2] : Name).ToUpperInvariant();
+                : (parts.Length == 1 && parts[0].Length > 2 ? parts[0][..2] : string.Concat(parts)).ToUpperInvariant();
         }
     }
 }

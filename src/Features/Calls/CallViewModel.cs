@@ -341,7 +341,7 @@ public sealed partial class CallViewModel : ObservableObject
         _refreshCts = null;
     }
 
-    public async void RefreshNow() => await LoadCallHistory();
+    public async void RefreshNow() => await LoadCallHistory(true);
 
     // Returns a delegate that undoes the deletion.
     public Action DeleteCall(CallRecord call)

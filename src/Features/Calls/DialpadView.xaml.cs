@@ -242,7 +242,7 @@ public partial class DialpadView : UserControl
 
     private void NumberBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && CanCall)
         {
             MakeCall();
             e.Handled = true;

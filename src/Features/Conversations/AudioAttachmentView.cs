@@ -63,6 +63,7 @@ internal sealed class AudioAttachmentView : Border, IDisposable
     private bool _preparing;
     private bool _playing;
     private bool _seeking;
+    private bool _disposed;
     private TimeSpan _duration;
 
     public AudioAttachmentView(ChatAttachment a)
@@ -207,6 +208,8 @@ internal sealed class AudioAttachmentView : Border, IDisposable
             // duration is unknown or zero.
             _bar.Maximum = Math.Max(1, _duration.TotalSeconds);
             // The player is stored only after it has opened, so a null _player means "not ready".
+            // A view disposed meanwhile closes it and deletes its file instead.
+            if (_disposed) { p.Close(); try { File.Delete(_file); } catch { } return false; }
             _player = p;
             Tick();
             return true;
@@ -279,6 +282,7 @@ internal sealed class AudioAttachmentView : Border, IDisposable
     /// <summary>Cierra el reproductor y borra el fichero temporal.</summary>
     public void Dispose()
     {
+        _disposed = true;
         _timer.Stop();
         if (_player is not null)
         {

@@ -140,11 +140,12 @@ public sealed partial class ForwardingViewModel : ObservableObject
 
     private async void ShowStatus(string text, bool isError)
     {
-        StatusMessage = new Status(text, isError);
+        var status = new Status(text, isError);
+        StatusMessage = status;
         await Task.Delay(3000);
-        // Only clears the message it set, so a newer status shown during the 3 second wait is left
-        // in place.
-        if (StatusMessage?.Text == text) StatusMessage = null;
+        // Only clears the status it set, so a newer status shown during the 3 second wait, even
+        // with the same text, is left in place.
+        if (ReferenceEquals(StatusMessage, status)) StatusMessage = null;
     }
 
     /// <summary>

@@ -24,6 +24,7 @@ internal sealed class CopilotView : Border
     private bool _loading = true;
     private int _revealed;
     private bool _alive = true;
+    private int _loads;   // a fetch or reveal of an earlier Load stops once a newer Load starts
 
     public CopilotView(string callId, Action<string> onTransfer)
     {
@@ -48,13 +49,14 @@ internal sealed class CopilotView : Border
 
     private async void Load()
     {
+        var load = ++_loads;
         _loading = true; _revealed = 0;
         Render();
 
         var s = await OperatorService.Shared.Copilot(CallId);
         // Load is async void and awaits on the UI thread, so the view may have been unloaded
         // meanwhile; without this check a result arriving late would still be rendered.
-        if (!_alive) return;
+        if (!_alive || load != _loads) return;
         _suggestion = s;
         _loading = false;
         Render();
@@ -69,7 +71,7 @@ internal sealed class CopilotView : Border
             await System.Threading.Tasks.Task.Delay(700);
             // This is checked after every delay, so unloading stops the reveal at the next tick
             // rather than leaving a loop rendering into a detached view.
-            if (!_alive) return;
+            if (!_alive || load != _loads) return;
             _revealed = i;
             Render();
         }

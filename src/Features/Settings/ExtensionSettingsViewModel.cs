@@ -18,6 +18,7 @@ public sealed partial class ExtensionSettingsViewModel : ObservableObject
     [ObservableProperty] private bool _isSaving;
     [ObservableProperty] private string? _error;
     [ObservableProperty] private string? _successMessage;
+    private int _successShown;   // counts the confirmations shown, so a timer clears only its own
 
     // General
     [ObservableProperty] private bool _dndEnabled;
@@ -249,8 +250,10 @@ public sealed partial class ExtensionSettingsViewModel : ObservableObject
         // Only a successful save sets SuccessMessage, so after a failure this returns at once and
         // the error message stays on screen.
         if (SuccessMessage is null) return;
-        // The confirmation stays visible for 3000 ms (3 seconds) and is then cleared.
+        var shown = ++_successShown;
+        // The confirmation stays visible for 3000 ms (3 seconds) and is then cleared, unless a
+        // newer save has shown its own.
         await Task.Delay(3000);
-        SuccessMessage = null;
+        if (shown == _successShown) SuccessMessage = null;
     }
 }

@@ -163,7 +163,7 @@ public sealed class OperatorLayoutStore : ObservableObject
             // loop.
             foreach (string k in l.CustomGroups.Where(kv => kv.Value == old).Select(kv => kv.Key).ToList())
                 l.CustomGroups[k] = n;
-            l.CustomOrder = l.CustomOrder.Select(g => g == old ? n : g).ToList();
+            l.CustomOrder = l.CustomOrder.Select(g => g == old ? n : g).Distinct().ToList();
             // Covers an old name absent from CustomOrder, and avoids adding n twice when it was
             // already present.
             if (!l.CustomOrder.Contains(n)) l.CustomOrder.Add(n);
