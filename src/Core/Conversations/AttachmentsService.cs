@@ -48,8 +48,8 @@ public sealed class AttachmentsService
     };
 
     private readonly HttpClient _http;
-    private readonly Dictionary<int, List<ChatAttachment>> _byConv = new(); // 1. El caché: lo ya visto, agrupado por conversación
-    private readonly LinkedList<(string Key, byte[] Bytes)> _lru = new();   // 2. Cola de miniaturas e imágenes descargadas
+    private readonly Dictionary<int, List<ChatAttachment>> _byConv = new(); // El caché: lo ya visto, agrupado por conversación
+    private readonly LinkedList<(string Key, byte[] Bytes)> _lru = new();   // Cola de miniaturas e imágenes descargadas
     private readonly Dictionary<string, LinkedListNode<(string Key, byte[] Bytes)>> _lruIndex = new();
     private long _cacheBytes;
     private bool? _v2;
@@ -78,7 +78,7 @@ public sealed class AttachmentsService
     // En demo hay adjuntos, que no vienen de ningún servidor: el ejemplo no tiene por qué depender de la red.
     public bool? Available => IsDemo ? true : _v2;
 
-    // 3. La lista de un mensaje, tal y como está en memoria, sin esperar nada.
+    // La lista de un mensaje, tal y como está en memoria, sin esperar nada.
     public IReadOnlyList<ChatAttachment> For(int conversationId, int messageId)
         => Lock(() =>
             _byConv.TryGetValue(conversationId, out var l) ? l.Where(a => a.MessageId == messageId).OrderBy(a => a.Index).ToList() : []);
@@ -207,7 +207,7 @@ public sealed class AttachmentsService
         try { File.WriteAllText(path + ":Zone.Identifier", "[ZoneTransfer]\r\nZoneId=3\r\n"); } catch { }
     }
 
-    // 4. SUBIR: multipart con progreso.
+    // SUBIR: multipart con progreso.
     public async Task<ChatAttachment> Upload(int conversationId, string fileName, byte[] bytes,
         string caption, Guid clientRef, IProgress<double>? progress, CancellationToken ct = default)
     {
@@ -245,7 +245,7 @@ public sealed class AttachmentsService
         return att ?? throw APIError.NoData();
     }
 
-    // 5. Al cambiar de servidor se tiran los adjuntos cacheados. Las descargas de disco no: están donde están y
+    // Al cambiar de servidor se tiran los adjuntos cacheados. Las descargas de disco no: están donde están y
     //    son del usuario, no de un servidor concreto.
     public void Clear()
     {
@@ -306,7 +306,7 @@ public sealed class AttachmentsService
         return null;
     }
 
-    // 6. La petición del adjunto, sin JSON en la respuesta: solo rutas v2, por HTTPS, con el Bearer.
+    // La petición del adjunto, sin JSON en la respuesta: solo rutas v2, por HTTPS, con el Bearer.
     private async Task<HttpResponseMessage> Send(HttpMethod method, string relative,
         HttpContent? content = null, TimeSpan? timeout = null, CancellationToken ct = default, bool streamed = false)
     {
@@ -352,7 +352,7 @@ public sealed class AttachmentsService
 
     // MARK: - Caché LRU acotado por bytes
 
-    // 7. Se toca desde varios hilos: todo bajo el cerrojo de la cola.
+    // Se toca desde varios hilos: todo bajo el cerrojo de la cola.
     private void Remember(string key, byte[] bytes)
     {
         // Anything over 16 MB is never cached. This also keeps a single entry well below the 64 MB

@@ -107,14 +107,14 @@ namespace MideVio.Core.Network
             // off.
             OperatorEnabled = _keychain.Get(KeychainManager.Key.OperatorEnabled) == "true";
 
-            bool hasAuthToken = _keychain.Get(KeychainManager.Key.IsProvisioned) == "true";
+            bool provisionedFlag = _keychain.Get(KeychainManager.Key.IsProvisioned) == "true";
             bool hasSipCredentials =
                 _keychain.Get(KeychainManager.Key.SipUsername) != null &&
                 _keychain.Get(KeychainManager.Key.SipDomain) != null;
 
             // The device counts as provisioned only when the flag and both SIP username and domain
             // are stored. A partial keychain shows the code flow again.
-            IsProvisioned = hasAuthToken && hasSipCredentials;
+            IsProvisioned = provisionedFlag && hasSipCredentials;
 
             if (IsProvisioned)
             {

@@ -91,18 +91,18 @@ public sealed class CallHistoryRow : Border
             }
         };
 
-        var call1Button = new Button { Style = Res("PlainButton"), Content = callPill, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = $"Llamar a {name}" };
+        var callButton = new Button { Style = Res("PlainButton"), Content = callPill, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = $"Llamar a {name}" };
         // The accessible name includes the call time, so screen readers can tell apart several
         // rows for the same contact.
-        AutomationProperties.SetName(call1Button, $"Llamar a {name} ({call.StartTime:dd/MM HH:mm})");
-        call1Button.Click += (_, _) => onCallback();
+        AutomationProperties.SetName(callButton, $"Llamar a {name} ({call.StartTime:dd/MM HH:mm})");
+        callButton.Click += (_, _) => onCallback();
 
         var actions = new StackPanel
         {
             Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        actions.Children.Add(call1Button);
+        actions.Children.Add(callButton);
 
         // Borrar una entrada individual (con “Deshacer” del aviso).
         if (onDelete is not null)

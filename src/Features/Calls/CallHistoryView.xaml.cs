@@ -122,9 +122,9 @@ public partial class CallHistoryView : UserControl
     private ContextMenu BuildContextMenu(CallRecord call, string name)
     {
         var menu = new ContextMenu();
-        var call1 = new MenuItem { Header = "Llamar" }; Mac.SetSymbol(call1, "phone");
-        call1.Click += (_, _) => _sipManager.MakeCall(call.DisplayNumber, name);
-        menu.Items.Add(call1);
+        var callItem = new MenuItem { Header = "Llamar" }; Mac.SetSymbol(callItem, "phone");
+        callItem.Click += (_, _) => _sipManager.MakeCall(call.DisplayNumber, name);
+        menu.Items.Add(callItem);
         var copy = new MenuItem { Header = "Copiar número" }; Mac.SetSymbol(copy, "doc.on.clipboard");
         // Clipboard errors are swallowed, so a failed copy does nothing visible.
         copy.Click += (_, _) => { try { System.Windows.Clipboard.SetText(call.DisplayNumber); } catch { } };

@@ -14,7 +14,7 @@ using MideVio.Theme;
 namespace MideVio.Features.Contacts;
 
 /// <summary>
-/// Directorio de contactos — lista filtrable con detalle. Paridad con ContactsView.swift.
+/// Directorio de contactos — lista filtrable con detalle.
 /// </summary>
 public partial class ContactsView
 {

@@ -411,11 +411,11 @@ namespace MideVio.Features.Operator
             });
 
             // For example, a 42-unit avatar gets a status dot of 12.6.
-            double bar = size * 0.3;
-            var bar0 = new Ellipse
+            double dotSize = size * 0.3;
+            var dot = new Ellipse
             {
-                Width = bar,
-                Height = bar,
+                Width = dotSize,
+                Height = dotSize,
                 Fill = accentBrush,
                 Stroke = AppTheme.SurfaceBrush,
                 StrokeThickness = 2,
@@ -424,7 +424,7 @@ namespace MideVio.Features.Operator
                 RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = _pulse,
             };
-            grid.Children.Add(bar0);
+            grid.Children.Add(dot);
 
             // _pulse is shared by every render, so the animation must be stopped explicitly when
             // the card stops ringing; otherwise it would keep running on the new dot.
