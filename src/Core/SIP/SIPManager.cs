@@ -594,8 +594,8 @@ public sealed partial class SIPManager : ObservableObject
                     // seconds. For example, a start 65.9 s earlier gives 65. A call that was never
                     // answered has no start time and is recorded as Missed.
                     int? duration = ended.StartTime.HasValue
-                        ? (int?)(DateTime.Now - ended.StartTime.Value).TotalSeconds
-                        : (int?)null;
+                        ? (int)(DateTime.Now - ended.StartTime.Value).TotalSeconds
+                        : null;
                     var callStatus = ended.StartTime.HasValue ? CallStatus.Answered : CallStatus.Missed;
                     CallViewModel.RegisterLocalCall(
                         ended.RemoteNumber,

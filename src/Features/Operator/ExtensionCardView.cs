@@ -201,8 +201,7 @@ namespace MideVio.Features.Operator
 
         private static Point Center(FrameworkElement e, Visual root)
         {
-            var p = e.TransformToAncestor(root).Transform(new Point(e.ActualWidth / 2, e.ActualHeight / 2));
-            return p;
+            return e.TransformToAncestor(root).Transform(new Point(e.ActualWidth / 2, e.ActualHeight / 2));
         }
 
         private static IEnumerable<ExtensionCardView> Cards(DependencyObject root)
