@@ -43,7 +43,7 @@ public sealed class NoticeHost : StackPanel
         Border? card = null;
         // Removing a card that is already gone has no effect, so the timer and a button click may
         // both call this.
-        void Dispose() { if (card != null) Children.Remove(card); }
+        void RemoveCard() { if (card != null) Children.Remove(card); }
 
         var color = n.Kind switch { NoticeKind.Success => AppTheme.Success, NoticeKind.Error => AppTheme.Error, _ => AppTheme.Primary };
         var icon = new MideVio.Components.SfIcon
@@ -72,7 +72,7 @@ public sealed class NoticeHost : StackPanel
             AutomationProperties.SetName(action, n.ActionLabel + ": " + n.Text);
             // The card is removed before the action runs, so the action cannot act on a visible
             // notice.
-            action.Click += (_, _) => { Dispose(); n.Action!(); };
+            action.Click += (_, _) => { RemoveCard(); n.Action!(); };
             DockPanel.SetDock(action, Dock.Right);
             row.Children.Add(action);
         }
@@ -87,7 +87,7 @@ public sealed class NoticeHost : StackPanel
                 Content = new MideVio.Components.SfIcon { Symbol = "xmark", FontSize = 10, Foreground = AppTheme.TextTertiaryBrush },
             };
             AutomationProperties.SetName(close, "Cerrar aviso");
-            close.Click += (_, _) => Dispose();
+            close.Click += (_, _) => RemoveCard();
             DockPanel.SetDock(close, Dock.Right);
             row.Children.Add(close);
         }
@@ -97,7 +97,7 @@ public sealed class NoticeHost : StackPanel
         // docked buttons and the icon.
         row.Children.Add(text);
 
-        // card se asigna antes de crear el timer; Dispose comprueba null por si se invoca antes.
+        // card se asigna antes de crear el timer; RemoveCard comprueba null por si se invoca antes.
         card = new Border
         {
             Child = row,
@@ -120,7 +120,7 @@ public sealed class NoticeHost : StackPanel
 
         // Lifetime in seconds: 10 for notices with an action, 8 for errors, 4 otherwise.
         var timer = new DispatcherTimer { Interval = System.TimeSpan.FromSeconds(n.Action != null ? 10 : n.Kind == NoticeKind.Error ? 8 : 4) };
-        timer.Tick += (_, _) => { timer.Stop(); Dispose(); };
+        timer.Tick += (_, _) => { timer.Stop(); RemoveCard(); };
         timer.Start();
     }
 }

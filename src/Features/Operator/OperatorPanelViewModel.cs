@@ -46,7 +46,7 @@ public sealed partial class OperatorPanelViewModel : ObservableObject
         _ => "Desconectadas",
     };
 
-    /// <summary>Nombre de icono estilo SF Symbols del spec.</summary>
+    /// <summary>Nombre de icono estilo SF Symbols.</summary>
     public static string SfSymbol(StatusFilterOption f) => f switch
     {
         StatusFilterOption.All => "square.grid.2x2",
@@ -149,8 +149,8 @@ public sealed partial class OperatorPanelViewModel : ObservableObject
                 // CustomOrder. Unordered custom groups therefore come after the ordered ones but
                 // before "Sin grupo", and among themselves they fall back to ordinal title order.
                 if (section.Title == "Sin grupo") return (9999, section.Title);
-                var oi = layout.CustomOrder.IndexOf(section.Title);
-                return (oi < 0 ? 9998 : oi, section.Title);
+                var orderIndex = layout.CustomOrder.IndexOf(section.Title);
+                return (orderIndex < 0 ? 9998 : orderIndex, section.Title);
             default:
                 // Every section gets the same rank here, so the ordinal title comparison alone
                 // decides the order.
@@ -186,11 +186,11 @@ public sealed partial class OperatorPanelViewModel : ObservableObject
                 case SortMode.Number:
                     return NumericCompare(a.Number, b.Number);
                 default: // Actividad: mas recientes arriba; empates → estado
-                    var start = a.CurrentCall?.StartedAt ?? DateTime.MinValue;
-                    var end = b.CurrentCall?.StartedAt ?? DateTime.MinValue;
+                    var aStart = a.CurrentCall?.StartedAt ?? DateTime.MinValue;
+                    var bStart = b.CurrentCall?.StartedAt ?? DateTime.MinValue;
                     // Operands are swapped so the most recent call start sorts first; extensions
                     // with no current call use DateTime.MinValue and sink below every active call.
-                    if (start != end) return end.CompareTo(start);
+                    if (aStart != bStart) return bStart.CompareTo(aStart);
                     return a.EffectivePresence.SortPriority()
                         .CompareTo(b.EffectivePresence.SortPriority());
             }
