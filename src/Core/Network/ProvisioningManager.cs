@@ -201,7 +201,7 @@ namespace MideVio.Core.Network
             ProvisionCode = null;
             ProvisionCodeFormatted = null;
 
-            var url = "https://midevio.com/api/provision-code.php?action=request_code";
+            var url = $"https://{DefaultProvisionServer}/api/provision-code.php?action=request_code";
             var body = new Dictionary<string, object>
             {
                 ["device_name"] = Environment.MachineName,
@@ -266,7 +266,7 @@ namespace MideVio.Core.Network
                     try
                     {
                         await PostJson(
-                            "https://midevio.com/api/provision-code.php?action=cancel_code",
+                            $"https://{DefaultProvisionServer}/api/provision-code.php?action=cancel_code",
                             new Dictionary<string, object> { ["code_secret"] = secret });
                     }
                     catch
@@ -324,7 +324,7 @@ namespace MideVio.Core.Network
             if (secret == null) return;
             var generation = _codeGeneration;
 
-            var url = "https://midevio.com/api/provision-code.php?action=poll_code";
+            var url = $"https://{DefaultProvisionServer}/api/provision-code.php?action=poll_code";
             try
             {
                 // A poll gives up after 10s, which stays inside the 3s poll cadence plus one slow
@@ -723,7 +723,7 @@ namespace MideVio.Core.Network
             // The slug must be 1-63 lowercase letters, digits or hyphens. "acme" gives
             // "acme.midevio.com", while "Acme" or "a.b" falls back to the default server.
             if (!string.IsNullOrEmpty(slug) && Regex.IsMatch(slug, "^[a-z0-9-]{1,63}$"))
-                return $"{slug}.midevio.com";
+                return $"{slug}.{DefaultProvisionServer}";
 
             return DefaultProvisionServer;
         }
